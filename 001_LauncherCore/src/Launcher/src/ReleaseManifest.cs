@@ -1,0 +1,35 @@
+using System.Text.Json;
+
+namespace Launcher.Core;
+
+/// <summary>Download location plus total size and hash for one release package.</summary>
+internal sealed record ReleaseManifest(Version Version, Uri Url,
+    long Size, byte[] Hash, string Notes)
+{
+    internal const int MaximumPackageBytes = 150_000_000;
+    internal const int MaximumManifestBytes = 64 * 1024;
+    internal const string EntryPoint = "Tetris.exe";
+
+    internal static bool TryVersion(string? value, out Version version)
+    {
+        version = new(0, 0, 0);
+        if (value is null || value.Length > 32) return false;
+        string[] parts = value.Split('.');
+        if (parts.Length != 3) return false;
+        var values = new int[3];
+        for (int i = 0; i < parts.Length; i++)
+        {
+            string part = parts[i];
+            if (part.Length == 0 || part.Length > 1 && part[0] == '0' ||
+                part.Any(c => !char.IsAsciiDigit(c)) || !int.TryParse(part,
+                    System.Globalization.NumberStyles.None,
+                    System.Globalization.CultureInfo.InvariantCulture, out values[i])) return false;
+        }
+        version = new Version(values[0], values[1], values[2]);
+        return true;
+    }
+
+    internal static bool IsHttps(Uri? uri) => uri is { IsAbsoluteUri: true,
+        Scheme: "https", Host.Length: > 0 } &&
+        uri.UserInfo.Length == 0 && uri.Fragment.Length == 0;
+}
