@@ -77,7 +77,7 @@ internal sealed class GameProcessManager(
         }
         return observed.Count > 0
             ? new(GameStatus.Running, observed.Values.First())
-            : new(inspectionFailed ? GameStatus.InspectionFailed : GameStatus.NotRunning);
+            : new(inspectionFailed ? GameStatus.Unknown : GameStatus.Stopped);
     }
 
     public Task Start(string executable, CancellationToken observationToken)
@@ -111,4 +111,10 @@ internal sealed class GameProcessManager(
         using (process)
             await process.WaitForExitAsync(token).ConfigureAwait(false);
     }
+}
+
+internal static class WindowsExecutablePath
+{
+    internal static string Resolve(string path) => Path.GetFullPath(
+        path.StartsWith(@"\\?\", StringComparison.Ordinal) ? path[4..] : path);
 }

@@ -342,8 +342,8 @@ public sealed class LauncherClient : IDisposable, IAsyncDisposable
         var metadata = store.Read();
         RunCleanup(() =>
         {
-            foreach (var artifact in store.TemporaryArtifacts(metadata.Installation != InstallationStatus.RecoveryRequired)) Clean(artifact);
-            if (metadata.Installation == InstallationStatus.Ready && metadata.Version is not null)
+            foreach (var artifact in store.TemporaryArtifacts(metadata.Status != InstallationStatus.RecoveryRequired)) Clean(artifact);
+            if (metadata.Status == InstallationStatus.Ready && metadata.Version is not null)
             {
                 RequireStopped();
                 foreach (var version in store.ManagedVersions()) if (!string.Equals(version, store.VersionPath(metadata.Version), StringComparison.OrdinalIgnoreCase)) Clean(version);

@@ -67,6 +67,14 @@ internal sealed class LauncherLog : ILogEventSink
     private static DateTime OldestEventTime(FileInfo file) => file.CreationTimeUtc < file.LastWriteTimeUtc ? file.CreationTimeUtc : file.LastWriteTimeUtc;
 }
 
+/// <summary>Current launcher operation.</summary>
+public enum LauncherOperation { Idle, Initializing, Checking, Recovering, Downloading, Verifying, Installing, Launching, Uninstalling }
+/// <summary>Local installation state.</summary>
+public enum InstallationStatus { NotInstalled, Ready, Corrupt, RecoveryRequired }
+/// <summary>Managed game process state.</summary>
+public enum GameStatus { Unknown, Stopped, Running }
+/// <summary>Failure category of an operation.</summary>
+public enum LauncherError { NetworkUnavailable, ManifestTimeout, InvalidManifest, DownloadFailed, SizeMismatch, ChecksumMismatch, UnsafeArchive, DiskSpace, FileSystem, InvalidInstallation, GameRunning, GameRunningUntracked, Conflict, LaunchFailed, Cancelled, CleanupFailed }
 /// <summary>Public result of an awaited operation.</summary>
 public sealed record OperationResult(LauncherError? Error = null, LauncherError? Warning = null) { public bool Succeeded => Error is null; }
 /// <summary>Download progress.</summary>
@@ -87,7 +95,7 @@ public sealed record LauncherSnapshot
     public bool CanLaunch => IdleAndStopped && Installation == InstallationStatus.Ready;
     public bool CanInstall => IdleAndStopped && Installation == InstallationStatus.NotInstalled;
     public bool CanUpdate => CanLaunch && UpdateAvailable;
-    public bool CanUninstall => IdleAndStopped && Installation is InstallationStatus.Ready or InstallationStatus.Damaged;
+    public bool CanUninstall => IdleAndStopped && Installation is InstallationStatus.Ready or InstallationStatus.Corrupt;
     private bool IdleAndStopped => Operation == LauncherOperation.Idle && Game == GameStatus.Stopped;
 }
-internal sealed class LauncherFailure(LauncherError error, bool retryable, Exception? inner = null) : Exception(null, inner) { internal LauncherError Error { get; } = error; internal bool Retryable { get; } = retryable; }
+internal sealed class LauncherFailure(LauncherError error, bool retryable = false, Exception? inner = null) : Exception(null, inner) { internal LauncherError Error { get; } = error; internal bool Retryable { get; } = retryable; }

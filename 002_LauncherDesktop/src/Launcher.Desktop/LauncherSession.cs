@@ -2,6 +2,16 @@ using Launcher.Core;
 
 namespace Launcher.Desktop;
 
+internal enum LauncherAction { Initialize, Recover, Check, Install, Update, Play, Uninstall }
+
+internal interface ILauncherSession
+{
+    LauncherSnapshot State { get; }
+    event Action<LauncherSnapshot>? StateChanged;
+    Task<OperationResult> RunAsync(LauncherAction action, CancellationToken token);
+    ValueTask ShutdownAsync();
+}
+
 internal sealed class LauncherSession : ILauncherSession
 {
     private readonly LauncherClient core;

@@ -10,6 +10,32 @@ internal sealed record ReleaseManifest(Version Version, Uri Url,
     internal const int MaximumManifestBytes = 64 * 1024;
     internal const string EntryPoint = "Tetris.exe";
 
+    internal static ReleaseManifest Parse(ReadOnlyMemory<byte> json)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(json,
+                new JsonDocumentOptions { AllowDuplicateProperties = false });
+            var root = document.RootElement;
+            long size = root.GetProperty("size").GetInt64();
+            string? hash = root.GetProperty("sha256").GetString();
+            if (root.GetProperty("schemaVersion").GetInt32() == 1 &&
+                TryVersion(root.GetProperty("version").GetString(), out var version) &&
+                Uri.TryCreate(root.GetProperty("url").GetString(), UriKind.Absolute, out var url) &&
+                IsHttps(url) && size is > 0 and <= MaximumPackageBytes &&
+                hash is { Length: 64 } && hash.All(char.IsAsciiHexDigit) &&
+                root.GetProperty("entryPoint").GetString() == EntryPoint &&
+                root.GetProperty("notes").GetString() is { } notes)
+                return new(version, url, size, Convert.FromHexString(hash), notes);
+        }
+        catch (Exception error) when (error is JsonException or FormatException or
+            InvalidOperationException or KeyNotFoundException)
+        {
+            throw new LauncherFailure(LauncherError.InvalidManifest, false, error);
+        }
+        throw new LauncherFailure(LauncherError.InvalidManifest, false);
+    }
+
     internal static bool TryVersion(string? value, out Version version)
     {
         version = new(0, 0, 0);

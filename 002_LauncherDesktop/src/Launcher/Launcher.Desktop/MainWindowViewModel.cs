@@ -32,7 +32,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 		this.confirm = confirm;
 		state = session.State;
 		primary = new DesktopCommand(() => Idle && (state.CanLaunch || CanInstall), () => Execute(() => state.CanLaunch ? Run(LauncherAction.Play) : Install()));
-		check = new DesktopCommand(() => Idle && configured && state.Installation != InstallationStatus.Unknown, () => Execute(Check));
+		check = new DesktopCommand(() => Idle && configured && state.Installation != InstallationStatus.RecoveryRequired, () => Execute(Check));
 		uninstall = new DesktopCommand(() => Idle && state.CanUninstall, () => Execute(Uninstall));
 		session.StateChanged += OnState;
 	}
@@ -41,7 +41,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 	public ICommand PrimaryCommand => primary;
 	public ICommand CheckCommand => check;
 	public ICommand UninstallCommand => uninstall;
-	private bool Idle => !busy && !closing && state.Operation == LauncherOperation.None;
+	private bool Idle => !busy && !closing && state.Operation == LauncherOperation.Idle;
 	private bool CanInstall => configured && state.CanInstall && (state.AvailableVersion is not null || installFailed);
 	public string PrimaryLabel => closing ? UiText.Wait : state.Game == GameStatus.Running ? UiText.Running : state.CanLaunch ? UiText.Play : !state.CanInstall ? UiText.Wait : installFailed ? UiText.Retry : UiText.Install;
 	public string Status => closing ? UiText.Closing : UiText.Status(state);
@@ -53,9 +53,9 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 	public string? WarningMessage => Message(state.LastResult?.Warning);
 	public bool ShowError => ErrorMessage is not null;
 	public bool ShowWarning => WarningMessage is not null;
-	private DownloadProgress? CurrentProgress => state.Operation == LauncherOperation.Download ? state.Progress : null;
+	private DownloadProgress? CurrentProgress => state.Operation == LauncherOperation.Downloading ? state.Progress : null;
 	public bool HasProgress => CurrentProgress is { TotalBytes: > 0 };
-	public bool ShowProgress => closing || busy || state.Operation != LauncherOperation.None;
+	public bool ShowProgress => closing || busy || state.Operation != LauncherOperation.Idle;
 	public bool Indeterminate => !HasProgress;
 	public double Progress => HasProgress ? Math.Clamp(CurrentProgress!.Percentage, 0, 100) : 0;
 	public string? ProgressDetails => CurrentProgress is not { TotalBytes: > 0 } progress ? null : string.Create(Culture, $"{Progress:0}%  ·  {FormatSize(progress.ReceivedBytes)} / {FormatSize(progress.TotalBytes)}  ·  {FormatSize(progress.BytesPerSecond)}/с");
@@ -157,7 +157,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 		primary.Refresh(); check.Refresh(); uninstall.Refresh();
 	}
 
-	private string? Message(LauncherError? error) => error is null || !configured && error is LauncherError.Unavailable or LauncherError.Timeout ? null : UiText.Error(error.Value);
+	private string? Message(LauncherError? error) => error is null || !configured && error is LauncherError.NetworkUnavailable or LauncherError.ManifestTimeout ? null : UiText.Error(error.Value);
 
 	private static string FormatSize(double bytes) => bytes >= 1024 * 1024 ? string.Create(Culture, $"{bytes / (1024 * 1024):0.0} МіБ") : bytes >= 1024 ? string.Create(Culture, $"{bytes / 1024:0.0} КіБ") : string.Create(Culture, $"{Math.Max(0, bytes):0} Б");
 }

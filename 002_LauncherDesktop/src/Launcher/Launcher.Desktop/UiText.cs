@@ -14,27 +14,27 @@ public static class UiText
 
 	internal static string Status(LauncherSnapshot state) => state.Operation switch
 	{
-		LauncherOperation.Preparing => Starting, LauncherOperation.Discovery => "Перевірка встановлених файлів",
-		LauncherOperation.CheckingUpdates => "Перевірка оновлень",
-		LauncherOperation.Download => state.InstalledVersion is null ? "Завантаження гри" : "Завантаження оновлення",
-		LauncherOperation.Verification => "Перевірка цілісності",
-		LauncherOperation.Installation => state.InstalledVersion is null ? "Встановлення гри" : "Встановлення оновлення",
-		LauncherOperation.Launch => "Запуск гри", LauncherOperation.Uninstall => "Видалення гри",
-		_ => state.Game == GameStatus.Running ? "Гру запущено" : state.Installation == InstallationStatus.Repairable ? "Встановлення потребує відновлення" : state.Game == GameStatus.Unknown && state.Installation != InstallationStatus.Unknown ? "Стан процесу гри невідомий" : state.Installation == InstallationStatus.Installed ? "Гра готова до запуску" : state.Installation == InstallationStatus.NotInstalled ? "Гру ще не встановлено" : Starting
+		LauncherOperation.Initializing => Starting, LauncherOperation.Recovering => "Перевірка встановлених файлів",
+		LauncherOperation.Checking => "Перевірка оновлень",
+		LauncherOperation.Downloading => state.InstalledVersion is null ? "Завантаження гри" : "Завантаження оновлення",
+		LauncherOperation.Verifying => "Перевірка цілісності",
+		LauncherOperation.Installing => state.InstalledVersion is null ? "Встановлення гри" : "Встановлення оновлення",
+		LauncherOperation.Launching => "Запуск гри", LauncherOperation.Uninstalling => "Видалення гри",
+		_ => state.Game == GameStatus.Running ? "Гру запущено" : state.Installation == InstallationStatus.Corrupt ? "Встановлення потребує відновлення" : state.Game == GameStatus.Unknown && state.Installation != InstallationStatus.RecoveryRequired ? "Стан процесу гри невідомий" : state.Installation == InstallationStatus.Ready ? "Гра готова до запуску" : state.Installation == InstallationStatus.NotInstalled ? "Гру ще не встановлено" : Starting
 	};
 
 	internal static string Error(LauncherError error) => error switch
 	{
-		LauncherError.Unavailable => "Джерело оновлень недоступне. Перевірте підключення до інтернету.", LauncherError.Timeout => "Джерело оновлень не відповіло вчасно. Спробуйте ще раз.",
-		LauncherError.JsonMalformed or LauncherError.FeedVersionUnsupported or LauncherError.SelectionMismatch => "Джерело повернуло некоректні відомості про випуск.",
-		LauncherError.DownloadInterrupted => "Завантаження перервано або сервер не відповів вчасно. Спробуйте ще раз.",
-		LauncherError.DownloadCorrupted or LauncherError.ArchiveCorrupted => "Пакет пошкоджено або він не відповідає даним випуску.",
-		LauncherError.ArchiveRejected => "Пакет не пройшов перевірку безпеки.",
-		LauncherError.StorageFull => "Недостатньо вільного місця на диску.", LauncherError.PermissionDenied => "Не вдалося отримати доступ до файлів. Перевірте права доступу та стан диска.",
-		LauncherError.InstallationRepairRequired => "Файли гри відсутні або пошкоджені. Якщо доступне видалення, видаліть гру та встановіть її знову.",
-		LauncherError.GameRunning => "Спочатку закрийте гру.", LauncherError.GameStateUnknown => "Не вдалося перевірити процес гри. Закрийте гру та повторіть дію.",
-		LauncherError.Busy => "Інша операція ще триває. Спробуйте після її завершення.", LauncherError.LaunchFailed => "Не вдалося запустити гру.",
-		LauncherError.Cancelled => "Операцію скасовано.", LauncherError.LocalResidueRemaining => "Не всі тимчасові або застарілі файли вдалося прибрати. Запускач повторить очищення.",
+		LauncherError.NetworkUnavailable => "Джерело оновлень недоступне. Перевірте підключення до інтернету.", LauncherError.ManifestTimeout => "Джерело оновлень не відповіло вчасно. Спробуйте ще раз.",
+		LauncherError.InvalidManifest => "Джерело повернуло некоректні відомості про випуск.",
+		LauncherError.DownloadFailed => "Завантаження перервано або сервер не відповів вчасно. Спробуйте ще раз.",
+		LauncherError.SizeMismatch or LauncherError.ChecksumMismatch => "Пакет пошкоджено або він не відповідає даним випуску.",
+		LauncherError.UnsafeArchive => "Пакет не пройшов перевірку безпеки.",
+		LauncherError.DiskSpace => "Недостатньо вільного місця на диску.", LauncherError.FileSystem => "Не вдалося отримати доступ до файлів. Перевірте права доступу та стан диска.",
+		LauncherError.InvalidInstallation => "Файли гри відсутні або пошкоджені. Якщо доступне видалення, видаліть гру та встановіть її знову.",
+		LauncherError.GameRunning => "Спочатку закрийте гру.", LauncherError.GameRunningUntracked => "Не вдалося перевірити процес гри. Закрийте гру та повторіть дію.",
+		LauncherError.Conflict => "Інша операція ще триває. Спробуйте після її завершення.", LauncherError.LaunchFailed => "Не вдалося запустити гру.",
+		LauncherError.Cancelled => "Операцію скасовано.", LauncherError.CleanupFailed => "Не всі тимчасові або застарілі файли вдалося прибрати. Запускач повторить очищення.",
 		_ => Unexpected
 	};
 }
