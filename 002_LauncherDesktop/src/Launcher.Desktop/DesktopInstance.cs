@@ -29,7 +29,7 @@ internal sealed class DesktopInstance : IDisposable
         {
             return new DesktopInstance(new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None), pipeName);
         }
-        catch (IOException exception) when ((exception.HResult & 0xFFFF) is 0x20 or 0x21)
+        catch (IOException exception) when ((exception.HResult & 0xFFFF) is 0x20 or 0x21 or 11)
         {
             if (!RequestActivation(pipeName))
             {

@@ -60,7 +60,7 @@ public sealed class MainWindowViewModel : INotifyPropertyChanged
 	public double Progress => HasProgress ? Math.Clamp(CurrentProgress!.Percentage, 0, 100) : 0;
 	public string? ProgressDetails => CurrentProgress is not { TotalBytes: > 0 } progress ? null : string.Create(Culture, $"{Progress:0}%  ·  {FormatSize(progress.ReceivedBytes)} / {FormatSize(progress.TotalBytes)}  ·  {FormatSize(progress.BytesPerSecond)}/с");
 
-	internal Task StartAsync() => Execute(() => Run(configured ? LauncherAction.Check : LauncherAction.Play));
+	internal Task StartAsync() => Execute(() => Run(configured ? LauncherAction.Initialize : LauncherAction.Recover));
 	internal Task CloseAsync() => shutdown ??= CloseCoreAsync();
 
 	private async Task CloseCoreAsync()
