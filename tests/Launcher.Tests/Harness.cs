@@ -24,7 +24,7 @@ internal sealed class Harness : HttpMessageHandler, IAsyncDisposable
     internal string Metadata => Path.Combine(Root, "Game", "active-version.json");
     string Stop => Path.Combine(Root, "stop");
 
-    // Linux needs a run bit that Windows doesn't: the stand-in Tetris.exe runs through /bin/sh until the stop file exists.
+    // Linux needs a run bit that Windows doesn't: the stand-in Tetris.exe runs through /bin/sh until the stop file exists or its own script is gone.
     internal LauncherClient Create(TimeProvider? clock = null, Action<string>? delete = null, string endpoint = "https://dist.test/manifest.json") =>
         new(new Uri(endpoint), Root, new HttpClient(this, false), new GameProcessManager(start =>
         {
@@ -55,7 +55,7 @@ internal sealed class Harness : HttpMessageHandler, IAsyncDisposable
             using (var zip = new ZipArchive(output, ZipArchiveMode.Update, true))
             {
                 void Add(string name, string text) { using var writer = new StreamWriter(zip.CreateEntry(name).Open()); writer.Write(text); }
-                Add("Tetris.exe", "while [ ! -e \"$STOP\" ]; do sleep 0.05; done");
+                Add("Tetris.exe", "while [ ! -e \"$STOP\" ] && [ -e \"$0\" ]; do sleep 0.05; done");
                 Add("Tetris.pck", version);
                 foreach (var file in new[] { "Game.Godot.dll", "Game.Core.dll", "GodotSharp.dll", "hostfxr.dll", "hostpolicy.dll", "coreclr.dll", "clrjit.dll", "System.Private.CoreLib.dll" })
                     Add("data_Game.Godot_windows_x86_64/" + file, file);
