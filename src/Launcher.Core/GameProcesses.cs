@@ -29,7 +29,7 @@ internal sealed class GameProcessManager(
         var inspectionFailed = false;
         string? canonicalVersions = null;
         foreach (var candidate in Process.GetProcessesByName(
-            Path.GetFileNameWithoutExtension("Tetris.exe")))
+            Path.GetFileNameWithoutExtension(ReleaseManifest.EntryPoint)))
         {
             var retained = false;
             try
@@ -103,7 +103,7 @@ internal sealed class GameProcessManager(
         var segments = relative.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         return segments.Length == 2 && ReleaseManifest.TryVersion(
             segments[0], out _) && segments[1].Equals(
-            "Tetris.exe", StringComparison.OrdinalIgnoreCase);
+            ReleaseManifest.EntryPoint, StringComparison.OrdinalIgnoreCase);
     }
 
     private static async Task Observe(Process process, CancellationToken token)

@@ -89,7 +89,7 @@ internal sealed class InstallationStore(
                 new JsonDocumentOptions { AllowDuplicateProperties = false });
             var root = document.RootElement;
             if (root.GetProperty("schemaVersion").GetInt32() != 1 ||
-                root.GetProperty("entryPoint").GetString() != "Tetris.exe" ||
+                root.GetProperty("entryPoint").GetString() != ReleaseManifest.EntryPoint ||
                 !ReleaseManifest.TryVersion(
                     root.GetProperty("activeVersion").GetString(), out var version))
                 return (InstallationStatus.RecoveryRequired, null);
@@ -118,7 +118,7 @@ internal sealed class InstallationStore(
             {
                 schemaVersion = 1,
                 activeVersion = version.ToString(),
-                entryPoint = "Tetris.exe"
+                entryPoint = ReleaseManifest.EntryPoint
             });
             output.Flush(true);
         }

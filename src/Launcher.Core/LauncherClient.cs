@@ -121,7 +121,7 @@ public sealed class LauncherClient : IDisposable, IAsyncDisposable
         RunAsync(LauncherOperation.Launching, ct =>
         {
             RequireValid(); RequireStopped(); ct.ThrowIfCancellationRequested();
-            var executable = Path.Combine(store.VersionPath(InstalledVersion()), "Tetris.exe");
+            var executable = Path.Combine(store.VersionPath(InstalledVersion()), ReleaseManifest.EntryPoint);
             Task exit;
             try { exit = processes.Start(executable, lifetimeToken); }
             catch (Exception error) when (error is Win32Exception or InvalidOperationException or IOException)

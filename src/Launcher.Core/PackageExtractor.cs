@@ -111,7 +111,7 @@ internal static class PackageExtractor
     internal static DeflatePayload?[] ValidateCentralDirectory(Stream file, CancellationToken token)
     {
         token.ThrowIfCancellationRequested();
-        if (file.Length < 22 || file.Length > 150_000_000) throw Unsafe();
+        if (file.Length < 22 || file.Length > ReleaseManifest.MaximumPackageBytes) throw Unsafe();
         var tail = new byte[(int)Math.Min(file.Length, 65557)];
         file.Position = file.Length - tail.Length;
         file.ReadExactly(tail);
@@ -179,7 +179,7 @@ internal static class PackageExtractor
         string runtime = Path.Combine(directory, RuntimeDirectory);
         if (!InstallationStore.IsPlainDirectory(directory) ||
             !InstallationStore.IsPlainDirectory(runtime) ||
-            !Nonempty(Path.Combine(directory, "Tetris.exe")) ||
+            !Nonempty(Path.Combine(directory, ReleaseManifest.EntryPoint)) ||
             !Nonempty(Path.Combine(directory, "Tetris.pck")) ||
             RuntimeFiles.Any(name => !Nonempty(Path.Combine(runtime, name)))) return false;
         try
