@@ -33,7 +33,7 @@ internal sealed class DesktopInstance : IDisposable
         {
             if (!RequestActivation(pipeName))
             {
-                DesktopMessage.Show("Запускач уже відкрито. Перейдіть до наявного вікна.");
+                DesktopMessage.Show(UiText.AlreadyOpen);
             }
             return null;
         }

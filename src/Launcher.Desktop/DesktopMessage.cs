@@ -9,7 +9,7 @@ internal static class DesktopMessage
     {
         if (OperatingSystem.IsWindows())
         {
-            _ = MessageBox(0, message, "Запускач PRODUCT-001", unchecked((uint)(0x00000000L | 0x00000040L)));
+            _ = MessageBox(0, message, UiText.Title, 0x00000040);
         }
     }
 }

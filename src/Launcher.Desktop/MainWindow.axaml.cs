@@ -64,7 +64,7 @@ public partial class MainWindow : Window
         catch (Exception error)
         {
             Trace.TraceWarning("Launcher shutdown failed ({0}).", error.GetType().Name);
-            DesktopMessage.Show("Не вдалося виконати дію. Спробуйте ще раз.");
+            DesktopMessage.Show(UiText.Unexpected);
             return;
         }
         canClose = true;
