@@ -47,9 +47,8 @@ internal sealed class GameProcessManager(
                     if (!IsManagedExecutable(
                         canonicalVersions, WindowsExecutablePath.Resolve(path)))
                         continue;
-                    var id = candidate.Id;
                     retained = true;
-                    observed[id] = Observe(candidate, observationToken);
+                    observed[candidate.Id] = Observe(candidate, observationToken);
                 }
             }
             catch (Exception exception) when (

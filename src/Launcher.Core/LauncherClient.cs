@@ -167,8 +167,7 @@ public sealed class LauncherClient : IDisposable, IAsyncDisposable
         try
         {
             using var linked = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, lifetimeToken);
-            var token = linked.Token;
-            token.ThrowIfCancellationRequested();
+            linked.Token.ThrowIfCancellationRequested();
             ownership = store.Acquire();
             if (!quiet) Set(State with { Operation = phase, Progress = null });
             try { store.Prepare(); RefreshLocal(quiet); }

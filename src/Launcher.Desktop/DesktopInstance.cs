@@ -50,13 +50,12 @@ internal sealed class DesktopInstance : IDisposable
         {
             while (!token.IsCancellationRequested)
             {
-                var pipe = new NamedPipeServerStream(
+                await using var pipe = new NamedPipeServerStream(
                     pipeName,
                     PipeDirection.In,
                     maxNumberOfServerInstances: 1,
                     PipeTransmissionMode.Byte,
                     PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-                await using var server = pipe;
                 await pipe.WaitForConnectionAsync(token).ConfigureAwait(false);
                 using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
                 deadline.CancelAfter(TimeSpan.FromSeconds(1));
