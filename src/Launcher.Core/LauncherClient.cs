@@ -380,11 +380,11 @@ public sealed class LauncherClient : IDisposable, IAsyncDisposable
 
     void RefreshLocal(bool quiet = false)
     {
-        var (phase, version) = store.Read();
+        var (installation, version) = store.Read();
         var game = RefreshGame();
-        bool update = phase == InstallationStatus.Ready &&
+        bool update = installation == InstallationStatus.Ready &&
             ReleaseManifest.TryVersion(State.AvailableVersion, out var newest) && newest > version;
-        var next = State with { Installation = phase, InstalledVersion = version?.ToString(), Game = game, UpdateAvailable = update };
+        var next = State with { Installation = installation, InstalledVersion = version?.ToString(), Game = game, UpdateAvailable = update };
         if (!quiet || next != State) Set(next);
     }
 
