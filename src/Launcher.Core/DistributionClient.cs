@@ -1,8 +1,5 @@
-using System.Buffers;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Net.Http.Headers;
 
 namespace Launcher.Core;

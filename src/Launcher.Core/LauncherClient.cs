@@ -1,9 +1,6 @@
 using System.Diagnostics;
-using Serilog;
 using Serilog.Core;
-using System.Collections.Concurrent;
 using System.ComponentModel;
-using System.Net.Http.Headers;
 using System.Runtime.CompilerServices;
 namespace Launcher.Core;
 

@@ -1,9 +1,7 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using Avalonia.Themes.Fluent;
 using Launcher.Core;
-using System;
 using Avalonia.Threading;
 
 namespace Launcher.Desktop;

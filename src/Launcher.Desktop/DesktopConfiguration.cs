@@ -47,7 +47,7 @@ internal sealed record DesktopConfiguration(Uri Endpoint, bool Configured, strin
                 return endpoint.GetString();
             }
         }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Text.Json.JsonException or InvalidOperationException)
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException or InvalidOperationException)
         {
         }
         return null;

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Avalonia.Controls;
-using Avalonia.Interactivity;
 using Avalonia.Threading;
 
 namespace Launcher.Desktop;

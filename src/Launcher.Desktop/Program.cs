@@ -1,5 +1,4 @@
 using Avalonia;
-using Launcher.Core;
 
 namespace Launcher.Desktop;
 
