@@ -17,6 +17,7 @@ internal sealed class LauncherLog : ILogEventSink
     private readonly string directory;
     private readonly TimeProvider clock;
     private readonly JsonFormatter formatter = new(renderMessage: true);
+    private readonly Lock sync = new();
 
     /// <summary>Initializes the sink.</summary>
     internal LauncherLog(string directory, TimeProvider clock) { this.directory = directory; this.clock = clock; }
@@ -31,6 +32,7 @@ internal sealed class LauncherLog : ILogEventSink
     /// <summary>Writes one UTF-8 JSON line.</summary>
     public void Emit(LogEvent logEvent)
     {
+        using var scope = sync.EnterScope();
         try
         {
             InstallationStore.EnsureDirectory(directory);
