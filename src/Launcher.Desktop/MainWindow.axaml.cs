@@ -64,6 +64,7 @@ public partial class MainWindow : Window
         {
             Trace.TraceWarning("Launcher shutdown failed ({0}).", error.GetType().Name);
             DesktopMessage.Show(UiText.Unexpected);
+            canClose = true;
             return;
         }
         canClose = true;
